@@ -10,7 +10,7 @@ namespace MelriVik.Mobile.POS.Core.Infrastructure.Data.SQLite.DataImport
     /// <summary>
     /// Writes replicated records into the local table of their type.
     /// </summary>
-    public abstract class ImportRepository<T> where T : new()
+    public abstract class ImportRepository<T>
     {
         /// <summary>
         /// Inserts the batch in one transaction, replacing a row with the same Id.

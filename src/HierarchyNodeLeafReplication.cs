@@ -41,7 +41,7 @@ namespace Infrastructure.Replication
 
             do
             {
-                var response = ReplicateHierarchyNodeLink(appId, appType, storeId, batchSize, fullReplication, lastKey, maxKey);
+                var response = ReplicateHierarchyLeaf(appId, appType, storeId, batchSize, fullReplication, lastKey, maxKey);
                 remainingRecords = response.RecordsRemaining;
                 lastKey = response.LastKey;
                 maxKey = response.MaxKey;
@@ -67,7 +67,7 @@ namespace Infrastructure.Replication
         /// <summary>
         /// Up to retryCounter attempts, and the final exception propagates.
         /// </summary>
-        private ReplHierarchyLeafResponse ReplicateHierarchyNodeLink(string appId, string appType, string storeId, int batchSize, bool fullReplication, string lastKey, string maxKey)
+        private ReplHierarchyLeafResponse ReplicateHierarchyLeaf(string appId, string appType, string storeId, int batchSize, bool fullReplication, string lastKey, string maxKey)
         {
             ReplicationRepository repository = new ReplicationRepository();
             ReplHierarchyLeafResponse response = null;
